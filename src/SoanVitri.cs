@@ -33,9 +33,8 @@ namespace Pvtdl {
             // callers then print "—".
             if (u == null || !u.ViDo.HasValue) return false;
             double n, e;
-            // GeoToGrid takes the central meridian in radians and returns north before east, so
-            // the outputs are swapped into this file's x = East, y = North order.
-            VnGeo.GeoToGrid(u.KinhDo.Value, u.ViDo.Value, th.Lon0 * Math.PI / 180.0, th.K0, out n, out e);
+            // GeoToGrid takes the central meridian in radians and returns east, then north.
+            VnGeo.GeoToGrid(u.KinhDo.Value, u.ViDo.Value, th.Lon0 * Math.PI / 180.0, th.K0, out e, out n);
             x = e; y = n;
             return true;
         }

@@ -60,9 +60,9 @@ namespace Pvtdl
                 string[] paths = Directory.GetFiles(thuMuc, "*.json");
                 foreach (var p in paths)
                 {
-                    // One file that reads without an exception is enough to skip the embedded data
-                    // entirely. A file that throws is ignored and the rest still load.
-                    try { ThemTu(File.ReadAllText(p, Encoding.UTF8), p, ds); coNgoai = true; }
+                    // One file that adds a province is enough to skip the embedded data entirely.
+                    // A file that throws is ignored and the rest still load.
+                    try { int truoc = ds.Count; ThemTu(File.ReadAllText(p, Encoding.UTF8), p, ds); coNgoai |= ds.Count > truoc; }
                     catch { /* bỏ qua tệp hỏng */ }
                 }
             }
