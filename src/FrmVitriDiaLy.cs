@@ -293,9 +293,8 @@ namespace Pvtdl
                             if (m.Anh != null) { try { m.Anh.Dispose(); } catch { } }
                             return;
                         }
-                        // A failed or empty load clears the waiting state, so the map is drawn
-                        // without a background instead of staying on the loading message.
-                        if (m.Anh == null) { _choTai = false; VeLaiBanDo(); return; }
+                        // A failed or empty load also replaces the background, so the map is drawn
+                        // without one instead of staying on the loading message.
                         Bitmap cu = _mt.Anh;
                         _mt = m;
                         // The previous background is disposed only after _mt points at the new
