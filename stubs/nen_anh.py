@@ -16,10 +16,13 @@ def png(rgb):
             + khoi(b"IDAT", zlib.compress(hang * 256)) + khoi(b"IEND", b""))
 
 
+O = [png(m) for m in MAU]
+
+
 class XuLy(BaseHTTPRequestHandler):
     def do_GET(self):
         so = [int(s) for s in re.findall(r"\d+", self.path.split("?")[0])][-2:]
-        du = png(MAU[sum(so) % 2])
+        du = O[sum(so) % 2]
         self.send_response(200)
         self.send_header("Content-Type", "image/png")
         self.send_header("Content-Length", str(len(du)))
@@ -31,4 +34,5 @@ class XuLy(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
+    ThreadingHTTPServer.request_queue_size = 64   # tiles are asked for many at a time
     ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), XuLy).serve_forever()
