@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Net;
-using System.Threading.Tasks;
+using System.Threading;
 
 namespace Pvtdl
 {
@@ -122,16 +122,27 @@ namespace Pvtdl
             int z = ZoomToiDa;
             while (z > 0 && ((x1 - x0) * O * (1 << z) > RongNen || (y1 - y0) * O * (1 << z) > CaoNen)) z--;
             int so = 1 << z;
-            // Phủ cả khung 1600×1200 quanh tâm khung để ảnh lưu cỡ lớn cũng kín nền.
-            double cx = (x0 + x1) / 2 * O * so, cy = (y0 + y1) / 2 * O * so;
-            int tx0 = Math.Max(0, (int)Math.Floor((cx - RongNen / 2) / O)), tx1 = Math.Min(so - 1, (int)Math.Floor((cx + RongNen / 2) / O));
-            int ty0 = Math.Max(0, (int)Math.Floor((cy - CaoNen / 2) / O)), ty1 = Math.Min(so - 1, (int)Math.Floor((cy + CaoNen / 2) / O));
+            // Phủ cả khung 1600×1200 quanh tâm khung, thêm một ô mỗi phía, để ảnh lưu cỡ lớn và
+            // khung bản đồ rộng hơn 4:3 cũng kín nền.
+            double cx = (x0 + x1) / 2 * O * so, cy = (y0 + y1) / 2 * O * so, rx = RongNen / 2 + O, ry = CaoNen / 2 + O;
+            int tx0 = Math.Max(0, (int)Math.Floor((cx - rx) / O)), tx1 = Math.Min(so - 1, (int)Math.Floor((cx + rx) / O));
+            int ty0 = Math.Max(0, (int)Math.Floor((cy - ry) / O)), ty1 = Math.Min(so - 1, (int)Math.Floor((cy + ry) / O));
             int nx = tx1 - tx0 + 1, ny = ty1 - ty0 + 1;
+            // Tải song song trên luồng riêng, không chiếm luồng của thread pool.
             byte[][] du = new byte[nx * ny][];
-            Parallel.For(0, du.Length, new ParallelOptions { MaxDegreeOfParallelism = 8 }, delegate (int k)
+            int tiep = -1;
+            Thread[] luong = new Thread[Math.Min(8, du.Length)];
+            for (int j = 0; j < luong.Length; j++)
             {
-                try { du[k] = TaiO(DiaChi(nguon, z, tx0 + k % nx, ty0 + k / nx)); } catch { /* ô lỗi để trống */ }
-            });
+                luong[j] = new Thread(delegate ()
+                {
+                    int k;
+                    while ((k = Interlocked.Increment(ref tiep)) < du.Length)
+                        try { du[k] = TaiO(DiaChi(nguon, z, tx0 + k % nx, ty0 + k / nx)); } catch { /* ô lỗi để trống */ }
+                }) { IsBackground = true };
+                luong[j].Start();
+            }
+            foreach (Thread t in luong) t.Join();
             Bitmap b = new Bitmap(nx * O, ny * O);
             int coO = 0;
             using (Graphics g = Graphics.FromImage(b))
