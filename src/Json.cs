@@ -131,9 +131,10 @@ namespace Pvtdl
                         case 'b': sb.Append('\b'); break;
                         case 'f': sb.Append('\f'); break;
                         case 'u':
-                            if (i + 4 <= s.Length)
+                            int ma;
+                            if (i + 4 <= s.Length && int.TryParse(s.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out ma))
                             {
-                                sb.Append((char)int.Parse(s.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+                                sb.Append((char)ma);
                                 i += 4;
                             }
                             break;

@@ -22,6 +22,8 @@ namespace Pvtdl.Tests
             JVal cut = Json.Doc("{\"tinh\": [{\"ten\": \"Mẫu\", \"donVi\": [1, 2");
             Assert.Equal("Mẫu", cut["tinh"].Mang[0]["ten"].Chu);
             Assert.Equal(2, cut["tinh"].Mang[0]["donVi"].Mang.Count);
+            // \u không đủ bốn chữ số hex: bỏ qua, đọc tiếp phần sau.
+            Assert.Equal("xZZ12y", Json.Doc("{\"a\": \"x\\uZZ12y\"}")["a"].Chu);
         }
 
         [Fact]
