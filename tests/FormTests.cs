@@ -57,6 +57,20 @@ namespace Pvtdl.Tests
         }
 
         [Fact]
+        public void DoiDonVi_TaiNenHong_VeKhongNenThayNenCu()
+        {
+            IntPtr h = _f.Handle;   // kết quả tải chỉ được trả về cửa sổ đã có handle
+            Truong<ComboBox>("_cboNguon").SelectedIndex = 0;   // "Không nền": kết quả rỗng như khi tải hỏng
+            var cu = new Bitmap(8, 8);
+            typeof(FrmVitriDiaLy).GetField("_mt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_f, new BanDoXa.Anh.Manh { Anh = cu });
+            Truong<ListBox>("_lst").SelectedIndex = 2;
+            for (int i = 0; i < 2400 && Truong<bool>("_choTai"); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(25); }
+            Assert.False(Truong<bool>("_choTai"));
+            Assert.Null(Truong<BanDoXa.Anh.Manh>("_mt").Anh);
+            Assert.Throws<ArgumentException>(() => cu.Width);
+        }
+
+        [Fact]
         public void SaoChepThuyetMinh_HtmlKemAnhPng()
         {
             string van = "a. Vị trí <địa lý> & \"x\"\r\n\tDòng hai";
