@@ -368,15 +368,15 @@ namespace Pvtdl
             // needed.
             h.Append("<p><img src=\"data:image/png;base64,").Append(b64)
              .Append("\" alt=\"Ban do vi tri\" /></p>");
-            DataObject objm = new DataObject();
+            DataObject duLieu = new DataObject();
             // The HTML clipboard format is read as UTF-8 bytes with this header, so it is put on
             // the clipboard as a byte stream rather than as a .NET string.
-            objm.SetData(DataFormats.Html, new System.IO.MemoryStream(Encoding.UTF8.GetBytes(CfHtml(h.ToString()))));
+            duLieu.SetData(DataFormats.Html, new System.IO.MemoryStream(Encoding.UTF8.GetBytes(CfHtml(h.ToString()))));
             // Plain text is placed alongside the HTML, so targets that cannot take HTML still
             // receive the description.
-            objm.SetText(van);
+            duLieu.SetText(van);
             // Passing true keeps the data on the clipboard after the program exits.
-            Clipboard.SetDataObject(objm, true);
+            Clipboard.SetDataObject(duLieu, true);
         }
 
         private static string CfHtml(string fragment)
@@ -466,7 +466,7 @@ namespace Pvtdl
             CultureInfo ic = CultureInfo.InvariantCulture;
             // The central meridian is converted from degrees to radians for GeoToGrid. For
             // example, 105.5° becomes about 1.8413.
-            double k = _tinhHt.Lon0 * Math.PI / 180;
+            double lon0Rad = _tinhHt.Lon0 * Math.PI / 180;
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("; Ranh gioi " + _dvHt.TenDayDu + " - tinh " + _tinhHt.Ten);
             sb.AppendLine("; He toa do VN-2000, kinh tuyen truc " + _tinhHt.Lon0.ToString("0.##", ic) + " do, mui 3 do, k0 = " + _tinhHt.K0.ToString("0.####", ic));
@@ -487,7 +487,7 @@ namespace Pvtdl
                 for (int i = 0; i + 1 < polig.Length; i += 2)
                 {
                     double x, y;
-                    VnGeo.GeoToGrid(polig[i + 1], polig[i], k, _tinhHt.K0, out x, out y);
+                    VnGeo.GeoToGrid(polig[i + 1], polig[i], lon0Rad, _tinhHt.K0, out x, out y);
                     // Invariant culture keeps the dot as decimal separator. A comma decimal would
                     // collide with the x,y separator.
                     sb.AppendLine(x.ToString("0.###", ic) + "," + y.ToString("0.###", ic));
@@ -689,10 +689,10 @@ namespace Pvtdl
         private void GridSuaXong(object sender, DataGridViewCellEventArgs e)
         {
             if (_dvHt == null || e.RowIndex < 0 || e.ColumnIndex != 1) return;
-            string act = _grid.Rows[e.RowIndex].Tag as string;
+            string ma = _grid.Rows[e.RowIndex].Tag as string;
             // Rows without an "H:" tag are not neighbour rows and are ignored.
-            if (act == null || !act.StartsWith("H:", StringComparison.Ordinal)) return;
-            string huong = act.Substring(2);
+            if (ma == null || !ma.StartsWith("H:", StringComparison.Ordinal)) return;
+            string huong = ma.Substring(2);
             string noi = Convert.ToString(_grid.Rows[e.RowIndex].Cells[1].Value ?? "");
             _dvHt.DatGiap(huong, SoanVitri.TachGiap(noi));
             // The cell is rewritten with the parsed and reformatted list, so it shows what was
