@@ -57,8 +57,7 @@ namespace Pvtdl
             bool coNgoai = false;
             if (Directory.Exists(thuMuc))
             {
-                string[] paths = Directory.GetFiles(thuMuc, "*.json");
-                foreach (var p in paths)
+                foreach (var p in Directory.GetFiles(thuMuc, "*.json"))
                 {
                     // One file that adds a province is enough to skip the embedded data entirely.
                     // A file that throws is ignored and the rest still load.
@@ -69,8 +68,7 @@ namespace Pvtdl
             if (!coNgoai)
             {
                 var asm = Assembly.GetExecutingAssembly();
-                string[] names = asm.GetManifestResourceNames();
-                foreach (var n in names)
+                foreach (var n in asm.GetManifestResourceNames())
                     if (n.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
                         using (var st = asm.GetManifestResourceStream(n))
                         using (var rd = new StreamReader(st, Encoding.UTF8))
